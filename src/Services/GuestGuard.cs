@@ -386,7 +386,7 @@ public sealed class GuestGuard
             _shell.Notify(string.Join(" · ", done) + ".", NoticeKind.Info);
             // A refresh runs only when something succeeded; a batch of failures triggers no
             // refresh.
-            await _shell.Devices.RefreshAsync(force: true);
+            await _shell.Devices.RefreshAsync(silent: true);
         }
     }
 

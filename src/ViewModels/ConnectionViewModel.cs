@@ -166,7 +166,7 @@ public sealed class ConnectionViewModel : PageViewModel
         // the fields, and here nothing is written to disk.
         Shell.Settings.Host = Host.Trim();
         Shell.Settings.Port = ParsedPort;
-        if (await Shell.ConnectAsync(interactive: true))
+        if (await Shell.ConnectAsync(showSuccess: true))
         {
             Shell.SelectedPage = Shell.Devices;
         }

@@ -360,7 +360,7 @@ namespace DorraVan.ViewModels
             if (_engine is null || !IsOnline) return;
             var ok = await Shell.ConfirmAsync(Loc.T("Fr.Remove.Title"),
                                               Loc.F("Fr.Remove.Body", friend.Name),
-                                              Loc.T("Fr.Remove.Confirm"), destructive: true);
+                                              Loc.T("Fr.Remove.Confirm"), danger: true);
             // Removal goes ahead only after the user confirms. The list entry goes away when the
             // engine sends friendRemoved, not here.
             if (!ok) return;

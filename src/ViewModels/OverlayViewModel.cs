@@ -536,7 +536,7 @@ public sealed class OverlayViewModel : PageViewModel, IDisposable
             IsLiveFiltering = true,
         };
         view.LiveFilteringProperties.Add(nameof(DeviceViewModel.ShowInOverlay));
-        view.CollectionChanged += (_, _) => RaiseCounts();
+        ((System.Collections.Specialized.INotifyCollectionChanged)view).CollectionChanged += (_, _) => RaiseCounts();
         return view;
     }
 

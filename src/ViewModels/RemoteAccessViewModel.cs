@@ -848,7 +848,7 @@ public sealed class RemoteAccessViewModel : PageViewModel
             Loc.T("Rem.Confirm.Title"),
             Loc.T("Rem.Confirm.Body"),
             Loc.T("Rem.Remove"),
-            destructive: true);
+            danger: true);
 
         if (!confirmed)
         {
