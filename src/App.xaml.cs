@@ -38,7 +38,7 @@ namespace DorraVan
                     bool force = e.Args.Contains("--force");
                     // Run on the thread pool so the async DNS pass does not resume on the UI
                     // dispatcher, which has no window to keep it alive.
-                    var result = await Task.Run(() => DnsUpdater.RunAsync(force, interactive: true));
+                    var result = await Task.Run(() => DnsUpdater.RunAsync(force, enforceHome: true));
                     // Environment.Exit ends the process at once; the return that follows never
                     // runs.
                     Environment.Exit(result.Quiet ? 0 : 1);

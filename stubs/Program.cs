@@ -11,6 +11,7 @@ public static class StubHost
         builder.Logging.ClearProviders();
         var app = builder.Build();
         LicenceServer.Map(app);
+        DnsServices.Map(app);
         return app;
     }
 

@@ -58,7 +58,7 @@ public static class ElevationManager
                         new XElement(ns + "Command", ExecutablePath),
                         new XElement(ns + "Arguments", ViaTaskArgument)))));
             File.WriteAllText(xmlPath, task.ToString(), Encoding.Unicode);
-            return Schtasks($"/Create /TN \"{TaskName}\" /XML \"{xmlPath}\" /F", out _, out error);
+            return Schtasks.Run($"/Create /TN \"{TaskName}\" /XML \"{xmlPath}\" /F", out _, out error);
         }
         catch (Exception ex)
         {
@@ -74,10 +74,10 @@ public static class ElevationManager
     public static bool RemoveTask(out string? error)
     {
         if (!IsTaskInstalled()) { error = null; return true; }
-        return Schtasks($"/Delete /TN \"{TaskName}\" /F", out _, out error);
+        return Schtasks.Run($"/Delete /TN \"{TaskName}\" /F", out _, out error);
     }
 
-    public static bool IsTaskInstalled() => Schtasks($"/Query /TN \"{TaskName}\"", out _, out _);
+    public static bool IsTaskInstalled() => Schtasks.Exists(TaskName);
 
     /// <summary>Hands the tray choice to the task's panel through a small file, then starts the task.</summary>
     public static bool LaunchViaTask(bool startInTray)
@@ -88,7 +88,7 @@ public static class ElevationManager
             File.WriteAllText(PendingTrayPath, startInTray ? "1" : "0");
         }
         catch { /* the new panel then opens as a window */ }
-        if (Schtasks($"/Run /TN \"{TaskName}\"", out _, out _)) return true;
+        if (Schtasks.Run($"/Run /TN \"{TaskName}\"", out _, out _)) return true;
         try { File.Delete(PendingTrayPath); } catch { }
         return false;
     }
@@ -112,14 +112,9 @@ public static class ElevationManager
     /// was reinstalled elsewhere).</summary>
     public static void RefreshTaskIfStale()
     {
-        if (!Schtasks($"/Query /TN \"{TaskName}\" /XML", out var xml, out _)) return;
-        try
-        {
-            var command = XDocument.Parse(xml).Descendants().FirstOrDefault(e => e.Name.LocalName == "Command")?.Value.Trim('"');
-            if (!string.Equals(command, ExecutablePath, StringComparison.OrdinalIgnoreCase))
-                InstallTask(out _);
-        }
-        catch { /* an unreadable definition is left as it is */ }
+        // An unreadable definition (null command) is left as it is.
+        if (Schtasks.Command(TaskName) is { } command && !string.Equals(command, ExecutablePath, StringComparison.OrdinalIgnoreCase))
+            InstallTask(out _);
     }
 
     /// <summary>Runs this executable with <paramref name="argument"/> through the UAC prompt and
@@ -140,32 +135,6 @@ public static class ElevationManager
         catch
         {
             // Declined at the UAC prompt (Win32Exception), or not startable at all.
-            return false;
-        }
-    }
-
-    /// <summary>Runs schtasks.exe hidden; true on exit code 0. <paramref name="error"/> is its
-    /// message otherwise.</summary>
-    internal static bool Schtasks(string arguments, out string output, out string? error)
-    {
-        output = "";
-        try
-        {
-            using var p = Process.Start(new ProcessStartInfo("schtasks.exe", arguments)
-            {
-                UseShellExecute = false, CreateNoWindow = true,
-                RedirectStandardOutput = true, RedirectStandardError = true,
-            });
-            if (p is null) { error = "schtasks did not start"; return false; }
-            var stderr = p.StandardError.ReadToEndAsync();
-            output = p.StandardOutput.ReadToEnd();
-            p.WaitForExit();
-            error = p.ExitCode == 0 ? null : (stderr.Result.Trim() is { Length: > 0 } e ? e : output.Trim());
-            return p.ExitCode == 0;
-        }
-        catch (Exception ex)
-        {
-            error = ex.Message;
             return false;
         }
     }

@@ -694,8 +694,9 @@ public sealed class RemoteAccessViewModel : PageViewModel
 
         try
         {
-            // The provider interval is ignored, because the user asked for an update now.
-            var result = await Task.Run(() => DnsUpdater.RunAsync(ignoreInterval: true, bypassKillSwitch: false));
+            // Forced, because the user asked for an update now; the home lock was already checked
+            // (and any away-from-home update confirmed) above.
+            var result = await Task.Run(() => DnsUpdater.RunAsync(force: true, enforceHome: false));
             Say(result.Message, result.Ok ? LinkState.Good : LinkState.Bad);
 
             // A pre-lock config learns its network from the first update that
