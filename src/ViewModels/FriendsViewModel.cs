@@ -407,7 +407,7 @@ namespace DorraVan.ViewModels
             {
                 case "online":
                     IsOnline = true;
-                    TunnelIp = Str(data, "assignedIp");
+                    TunnelIp = Str(data, "tunnelIp");
                     Pin = Str(data, "pin");
                     StatusText = Loc.T("Fr.Status.Online");
                     UpdatePeers(data["peers"] as JsonArray);
@@ -428,7 +428,7 @@ namespace DorraVan.ViewModels
                     break;
 
                 case "peerLink":
-                    if (Find(Str(data, "peerId")) is { } bridged) bridged.Link = Str(data, "mode");
+                    if (Find(Str(data, "peerId")) is { } bridged) bridged.Link = Str(data, "link");
                     break;
 
                 case "p2pUpgraded":
@@ -454,7 +454,7 @@ namespace DorraVan.ViewModels
 
                 case "updateField":
                     // Only the heartbeat field is shown; other field updates are ignored.
-                    if (Str(data, "fieldId") == "heartbeatStatus") LastSync = Str(data, "value");
+                    if (Str(data, "id") == "heartbeatStatus") LastSync = Str(data, "text");
                     break;
 
                 case "error":

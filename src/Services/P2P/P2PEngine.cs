@@ -590,7 +590,7 @@ public sealed class P2PEngine : IDisposable
                     var freshStun = await StunClient.DiscoverWithRetryAsync(stunSocket, fastAttempts, 2500);
                     if (freshStun != null)
                     {
-                        _stunEndpoint = $"{freshStun.Value.Ip}:{freshStun.Value.Port}";
+                        _stunEndpoint = $"{freshStun.Value.ip}:{freshStun.Value.port}";
                         try { await _api.ReportStunAsync(_clientId, _stunEndpoint); } catch { }
                     }
                 }
@@ -867,7 +867,7 @@ public sealed class P2PEngine : IDisposable
                 var punchStunRefresh = await StunClient.DiscoverWithRetryAsync(punchSocket, 1, 2500);
                 if (punchStunRefresh.HasValue)
                 {
-                    var refreshed = $"{punchStunRefresh.Value.Ip}:{punchStunRefresh.Value.Port}";
+                    var refreshed = $"{punchStunRefresh.Value.ip}:{punchStunRefresh.Value.port}";
                     try
                     {
                         await _api.ReportStunAsync(_clientId, refreshed);
@@ -906,7 +906,7 @@ public sealed class P2PEngine : IDisposable
                 {
                     Log("info", $"[P2P] Quick burst → {peerIp}:{peerPort} ({(hasReactiveStun ? "reactive" : "retry")})");
                     punchSuccess = await HolePunchService.PunchAsync(punchSocket, peerIp, peerPort,
-                        burstMs: 1800, pingIntervalMs: 35,
+                        durationMs: 1800, intervalMs: 35,
                         log: (lvl, msg) => Log(lvl, "  [burst] " + msg));
                 }
 
@@ -930,7 +930,7 @@ public sealed class P2PEngine : IDisposable
                         Log("info", $"[P2P] Predicted port punch ({predicted.Count} ports, delta={_natInfo.AverageDelta})");
                         var (predSuccess, hitPort) = await HolePunchService.PunchMultiPortAsync(
                             punchSocket, peerIp, predicted,
-                            totalBurstMs: 10000, pingIntervalMs: 30,
+                            durationMs: 10000, intervalMs: 30,
                             log: (lvl, msg) => Log(lvl, "  [predict] " + msg));
                         if (predSuccess && hitPort.HasValue)
                         {
@@ -960,7 +960,7 @@ public sealed class P2PEngine : IDisposable
                     var escalateReason = failures >= 2 ? $"escalating after {failures} failures" : "symmetric NAT";
                     Log("info", $"[P2P] Birthday attack (256 sockets — {escalateReason})...");
                     var birthdayResult = await HolePunchService.BirthdayPunchAsync(
-                        peerIp, peerPort, totalSockets: 256, timeoutMs: 12000,
+                        peerIp, peerPort, socketCount: 256, durationMs: 12000,
                         log: (lvl, msg) => Log(lvl, "  [birthday] " + msg));
 
                     if (birthdayResult.HasValue)
@@ -968,8 +968,8 @@ public sealed class P2PEngine : IDisposable
                         punchSuccess = true;
                         // On a birthday hit, the tunnel must listen on the local port that
                         // matched. That port replaces the usual listen port for the hybrid config.
-                        listenPort = birthdayResult.Value.LocalPort;
-                        peerPort = birthdayResult.Value.RemotePort;
+                        listenPort = birthdayResult.Value.localPort;
+                        peerPort = birthdayResult.Value.remotePort;
                         Log("success", $"[P2P] Birthday hit! Local:{listenPort} Remote:{peerPort}");
                     }
                 }
@@ -1827,8 +1827,8 @@ public sealed class P2PEngine : IDisposable
                 SaveFriendsCache(result.Friends);
                 var friends = result.Friends.Select(f => new
                 {
-                    id = f.ClientId, name = f.DeviceName, ip = f.AssignedIp,
-                    online = f.IsOnline, isFriend = true, allowsMe = false, lastSeen = f.LastSeen, self = false,
+                    clientId = f.ClientId, deviceName = f.DeviceName, assignedIp = f.AssignedIp,
+                    isOnline = f.IsOnline, isFriend = true, allowsMe = false, lastSeen = f.LastSeen, isSelf = false,
                     punchReport = true
                 }).ToList();
                 Emit("peersUpdated", new { peers = friends });
@@ -1843,8 +1843,8 @@ public sealed class P2PEngine : IDisposable
                 // Cached friends are always shown offline, because their status can't be checked.
                 var friends = cached.Select(f => new
                 {
-                    id = f.ClientId, name = f.DeviceName, ip = f.AssignedIp,
-                    online = false, isFriend = true, allowsMe = false, lastSeen = f.LastSeen, self = false,
+                    clientId = f.ClientId, deviceName = f.DeviceName, assignedIp = f.AssignedIp,
+                    isOnline = false, isFriend = true, allowsMe = false, lastSeen = f.LastSeen, isSelf = false,
                     punchReport = true
                 }).ToList();
                 Emit("peersUpdated", new { peers = friends });
