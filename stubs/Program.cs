@@ -1,5 +1,6 @@
 // The stand-ins' host: one small web program serving every stand-in in this folder.
-// By hand: dotnet run --project stubs [--urls http://127.0.0.1:5080]. Tests start it in-process.
+// By hand: dotnet run --project stubs --urls "http://127.0.0.1:5080;https://127.0.0.1:5081"
+// [--Apollo:Username=admin --Apollo:Password=admin]. Tests start it in-process.
 namespace Stubs;
 
 public static class StubHost
@@ -9,9 +10,13 @@ public static class StubHost
     {
         var builder = WebApplication.CreateBuilder(args);
         builder.Logging.ClearProviders();
+        // HTTPS (the Apollo stand-in) with a certificate made at start-up.
+        var certificate = ApolloHost.Certificate();
+        builder.WebHost.ConfigureKestrel(k => k.ConfigureHttpsDefaults(h => h.ServerCertificate = certificate));
         var app = builder.Build();
         LicenceServer.Map(app);
         DnsServices.Map(app);
+        ApolloHost.Map(app);
         return app;
     }
 

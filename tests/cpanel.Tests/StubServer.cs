@@ -11,14 +11,22 @@ public sealed class StubServer : IAsyncLifetime
 {
     private WebApplication? _app;
 
+    public const string ApolloUser = "admin";
+    public const string ApolloPassword = "stand-in-secret";
+
     public string BaseUrl { get; private set; } = "";
+    /// <summary>The HTTPS port (the Apollo host stand-in).</summary>
+    public int HttpsPort { get; private set; }
 
     public async Task InitializeAsync()
     {
-        _app = Stubs.StubHost.Build([]);
+        _app = Stubs.StubHost.Build([$"--Apollo:Username={ApolloUser}", $"--Apollo:Password={ApolloPassword}"]);
         _app.Urls.Add("http://127.0.0.1:0");
+        _app.Urls.Add("https://127.0.0.1:0");
         await _app.StartAsync();
-        BaseUrl = _app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First();
+        var addresses = _app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses;
+        BaseUrl = addresses.First(a => a.StartsWith("http:"));
+        HttpsPort = new Uri(addresses.First(a => a.StartsWith("https:"))).Port;
     }
 
     public async Task DisposeAsync()
