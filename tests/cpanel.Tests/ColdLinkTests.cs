@@ -23,7 +23,7 @@ public class ColdLinkTests : IClassFixture<StubServer>
     [Theory]
     [InlineData("duckdns", "gamerhome", "gamerhome.duckdns.org", "gamerhome", null)]
     [InlineData("dynv6", "nas.dynv6.net", "nas.dynv6.net", null, null)]
-    [InlineData("cloudflare", "home.example", "play.home.example", "play", "home.example")]
+    [InlineData("cloudflare", "home.example", "play.home.example", null, null)]
     public async Task A_good_token_sets_the_record_and_a_wrong_one_throws(string provider, string owned, string host, string? name, string? zone)
     {
         var token = provider + "-token-" + Guid.NewGuid().ToString("N");
@@ -63,7 +63,7 @@ public class ColdLinkTests : IClassFixture<StubServer>
     }
 
     [Fact]
-    public async Task Config_round_trip_and_a_run_without_setup()
+    public async Task Config_round_trip_and_runs_that_push_nothing()
     {
         var before = (await RecordsAsync()).Count;
         if (File.Exists(ColdLink.ConfigPath)) File.Delete(ColdLink.ConfigPath);
@@ -84,6 +84,13 @@ public class ColdLinkTests : IClassFixture<StubServer>
             Assert.Null(c.Zone);
             Assert.Null(c.Token);
             Assert.Null(c.HomeGatewayMac);
+
+            // The background run (enforceHome) sits out on a network whose gateway is not the saved home.
+            File.WriteAllText(ColdLink.ConfigPath, """{"provider":"dynv6","hostname":"nas.dynv6.net","token":"x","homeGatewayMac":"AA-BB-CC-DD-EE-FF"}""");
+            var away = await DnsUpdater.RunAsync(force: true, enforceHome: true);
+            Assert.True(away.Skipped);
+            Assert.True(away.Quiet);
+            Assert.Equal(before, (await RecordsAsync()).Count);
         }
         finally
         {
