@@ -17,6 +17,7 @@ public static class StubHost
         LicenceServer.Map(app);
         DnsServices.Map(app);
         ApolloHost.Map(app);
+        RelayServer.Map(app);
         return app;
     }
 

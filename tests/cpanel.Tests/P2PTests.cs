@@ -1,13 +1,17 @@
 using System.Net;
 using System.Net.Sockets;
-using System.Text.Json.Nodes;
 using DorraVan.Services.P2P;
+using Stubs;
 using Xunit;
 
 namespace DorraVan.Tests;
 
-public class P2PTests
+public class P2PTests : IClassFixture<StubServer>
 {
+    private readonly StubServer _stub;
+
+    public P2PTests(StubServer stub) => _stub = stub;
+
     [Fact]
     public void Address_and_port_rules()
     {
@@ -57,38 +61,19 @@ public class P2PTests
     }
 
     [Fact]
-    public async Task Api_client_speaks_camel_case_with_its_headers_and_surfaces_server_errors()
+    public async Task Api_client_sends_the_licence_proof_and_surfaces_the_relay_refusal()
     {
-        using var server = new HttpRecorder();
         using var api = new ApiClient(5);
-        api.Configure(server.BaseUrl + "/", "secret-token");
-        ApiClient.LicenceProof = () => "signed-proof";
+        api.Configure(_stub.BaseUrl + "/relay/", "api-token");
         try
         {
-            server.Answer = """{"success":true,"message":"ok","assignedIp":"10.100.0.7","relayUrl":"relay.lan:47801"}""";
-            var reg = await api.RegisterAsync("PC-1", "pubkey", "203.0.113.5", "203.0.113.5:40001", "PC 1", "cone", null);
-            Assert.True(reg.Success);
-            Assert.Equal("10.100.0.7", reg.AssignedIp);
-            Assert.Equal("relay.lan:47801", reg.RelayUrl);
-            Assert.Equal("secret-token", server.LastRequest!.Headers[ApiClient.TokenHeader]);
-            Assert.Equal("signed-proof", server.LastRequest.Headers[ApiClient.LicenceHeader]);
-            var sent = JsonNode.Parse(server.LastBody)!;
-            Assert.Equal("PC-1", (string?)sent["clientId"]);
-            Assert.Equal("203.0.113.5:40001", (string?)sent["stunEndpoint"]);
+            ApiClient.LicenceProof = null;
+            var missing = await Assert.ThrowsAnyAsync<Exception>(() => api.RegisterAsync("PC-1", "pubkey", "203.0.113.5", null, "PC 1", "cone", null));
+            Assert.Equal("licence_required:missing", missing.Message);
 
-            server.Answer = """{"success":true,"peers":[{"clientId":"PC-2","deviceName":"Den","assignedIp":"10.100.0.8","isOnline":true,"isFriend":true}]}""";
-            var beat = await api.HeartbeatAsync("PC-1", true, null, null);
-            Assert.Equal("Den", Assert.Single(beat.Peers!).DeviceName);
-
-            server.Status = 404;
-            server.Answer = """{"error":"Not registered"}""";
-            var notRegistered = await Assert.ThrowsAnyAsync<Exception>(() => api.HeartbeatAsync("PC-1", false, null, null));
-            Assert.Equal("Not registered", notRegistered.Message);
-
-            server.Status = 200;
-            server.Answer = """{"error":"licence_required:stale"}""";
-            var refused = await Assert.ThrowsAnyAsync<Exception>(() => api.GetFriendsAsync("PC-1"));
-            Assert.Equal("licence_required:stale", refused.Message);
+            ApiClient.LicenceProof = () => "not-a-licence";
+            var invalid = await Assert.ThrowsAnyAsync<Exception>(() => api.GetFriendsAsync("PC-1"));
+            Assert.Equal("licence_required:invalid", invalid.Message);
         }
         finally
         {

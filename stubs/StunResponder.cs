@@ -1,10 +1,11 @@
+// Stand-in for the public STUN server that StunClient asks (StunClient.SetCustomStunServer points
+// it here): a UDP server on loopback that answers each binding request with the sender's address
+// as XOR-MAPPED-ADDRESS.
 using System.Net;
 using System.Net.Sockets;
-using System.Text;
 
-namespace DorraVan.Tests;
+namespace Stubs;
 
-/// <summary>A STUN server on loopback: answers each binding request with the sender's address as XOR-MAPPED-ADDRESS.</summary>
 public sealed class StunResponder : IDisposable
 {
     private readonly UdpClient _udp = new(new IPEndPoint(IPAddress.Loopback, 0));
@@ -37,42 +38,4 @@ public sealed class StunResponder : IDisposable
     }
 
     public void Dispose() { _cts.Cancel(); _udp.Dispose(); }
-}
-
-/// <summary>An HTTP server on loopback that records each request and answers with a canned status and body set by the test.</summary>
-public sealed class HttpRecorder : IDisposable
-{
-    private readonly HttpListener _listener = new();
-
-    public string BaseUrl { get; }
-    public HttpListenerRequest? LastRequest { get; private set; }
-    public string LastBody { get; private set; } = "";
-    public int Status { get; set; } = 200;
-    public string Answer { get; set; } = "{}";
-
-    public HttpRecorder()
-    {
-        BaseUrl = StubServer.ClosedUrl();
-        _listener.Prefixes.Add(BaseUrl + "/");
-        _listener.Start();
-        _ = ServeAsync();
-    }
-
-    private async Task ServeAsync()
-    {
-        while (_listener.IsListening)
-        {
-            HttpListenerContext ctx;
-            try { ctx = await _listener.GetContextAsync(); } catch { return; }
-            LastRequest = ctx.Request;
-            using (var reader = new StreamReader(ctx.Request.InputStream)) LastBody = await reader.ReadToEndAsync();
-            var bytes = Encoding.UTF8.GetBytes(Answer);
-            ctx.Response.StatusCode = Status;
-            ctx.Response.ContentType = "application/json";
-            await ctx.Response.OutputStream.WriteAsync(bytes);
-            ctx.Response.Close();
-        }
-    }
-
-    public void Dispose() => _listener.Close();
 }
