@@ -163,7 +163,17 @@ public static class InstallManager
 
             var source = AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar);
             if (!string.Equals(Path.GetFullPath(source), Path.GetFullPath(InstallDirectory), StringComparison.OrdinalIgnoreCase))
-                CopyFolder(source, InstallDirectory);
+            {
+                // The program ships as one executable; only a framework-dependent build (cpanel.dll
+                // beside it, e.g. under dotnet run) needs its whole output folder.
+                if (File.Exists(Path.Combine(source, "cpanel.dll")))
+                    CopyFolder(source, InstallDirectory);
+                else
+                {
+                    Directory.CreateDirectory(InstallDirectory);
+                    File.Copy(ElevationManager.ExecutablePath, InstalledExe, overwrite: true);
+                }
+            }
 
             CreateShortcut(StartMenuShortcut, InstalledExe);
 
@@ -245,6 +255,7 @@ public static class InstallManager
 
     // ---- helpers ------------------------------------------------------------
 
+    /// <summary>Ends the running installed panels, whose files are about to be replaced or removed.</summary>
     private static void EndOtherPanels(int? keep)
     {
         foreach (var p in Process.GetProcessesByName("cpanel"))
@@ -252,7 +263,12 @@ public static class InstallManager
             using (p)
             {
                 if (p.Id == Environment.ProcessId || p.Id == keep) continue;
-                try { p.Kill(); p.WaitForExit(5000); } catch { /* already exiting */ }
+                try
+                {
+                    if (!string.Equals(p.MainModule?.FileName, InstalledExe, StringComparison.OrdinalIgnoreCase)) continue;
+                    p.Kill(); p.WaitForExit(5000);
+                }
+                catch { /* already exiting, or not readable */ }
             }
         }
     }
