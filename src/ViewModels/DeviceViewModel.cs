@@ -36,7 +36,7 @@ public sealed class DeviceViewModel : ObservableObject
         _owner = owner;
         PermissionGroups = new ObservableCollection<PermissionGroupViewModel>(
             PermissionCatalog.Groups.Select(g => new PermissionGroupViewModel(
-                g.Name,
+                g.NameKey,
                 g.Permissions.Select(p => new PermissionToggleViewModel(this, p)))));
 
         // Edit is disabled while a draft is open, so a second click cannot reload the buffer over

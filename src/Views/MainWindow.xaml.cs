@@ -36,7 +36,8 @@ public partial class MainWindow : Window
         if (AllowClose) return;
         e.Cancel = true;
         if (Shell?.Settings.CloseToTray ?? true) HideRequested?.Invoke();
-        else (Application.Current as App)?.ExitApplication();
+        // The exit closes this window, which WPF refuses while it is closing: run it afterwards.
+        else Dispatcher.BeginInvoke(() => (Application.Current as App)?.ExitApplication());
     }
 
     protected override void OnStateChanged(EventArgs e)
