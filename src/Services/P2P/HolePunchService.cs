@@ -257,10 +257,15 @@ public static class HolePunchService
                         {
                             var result = await localSock.ReceiveAsync(cts.Token);
                             // The first socket to receive wins, and cancelling stops all the other
-                            // loops.
-                            found = true;
-                            foundLocalPort = ((IPEndPoint)localSock.Client.LocalEndPoint!).Port;
-                            foundRemotePort = result.RemoteEndPoint.Port;
+                            // loops. The lock keeps a near-simultaneous second reply from mixing
+                            // its ports into the pair.
+                            lock (sockets)
+                            {
+                                if (found) break;
+                                found = true;
+                                foundLocalPort = ((IPEndPoint)localSock.Client.LocalEndPoint!).Port;
+                                foundRemotePort = result.RemoteEndPoint.Port;
+                            }
                             log?.Invoke("success", $"Birthday hit! Local:{foundLocalPort} Remote:{result.RemoteEndPoint}");
                             await cts.CancelAsync();
                         }

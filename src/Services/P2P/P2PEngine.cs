@@ -45,6 +45,7 @@ public sealed class P2PEngine : IDisposable
     private bool _upnpMapped;
     private string? _upnpEndpoint;
     private bool _p2pUpgradeInProgress;
+    private readonly object _upgradeStartLock = new();
     private int _p2pListenPort;
     private bool _heartbeatPunch;
     private readonly HashSet<string> _p2pEstablishedPeers = new();
@@ -449,7 +450,14 @@ public sealed class P2PEngine : IDisposable
             {
                 Emit("peersUpdated", new { peers = result.Peers });
                 Emit("updateField", new { id = "heartbeatStatus", text = $"Live sync: {DateTime.Now:HH:mm:ss}" });
-                ReconcileP2PStateFromHeartbeat(result.Peers);
+                // The gate keeps this from changing the peer sets while a mesh sync or tunnel
+                // switch from an earlier tick is still working through them. As with the sync, a
+                // busy gate skips it and the next heartbeat reconciles again.
+                if (await _wgTransitionGate.WaitAsync(0))
+                {
+                    try { ReconcileP2PStateFromHeartbeat(result.Peers); }
+                    finally { _wgTransitionGate.Release(); }
+                }
                 var peersSnapshot = result.Peers;
                 _ = Task.Run(() => SyncMeshAsync(peersSnapshot));
 
@@ -569,9 +577,13 @@ public sealed class P2PEngine : IDisposable
 
     private async Task TryP2PUpgradeAsync(string? priorityPeerId = null, bool reactive = false)
     {
-        if (_p2pUpgradeInProgress || !_isOnline)
-            return;
-        _p2pUpgradeInProgress = true;
+        // The check and the set are one step under the lock, so two threads can't both start.
+        lock (_upgradeStartLock)
+        {
+            if (_p2pUpgradeInProgress || !_isOnline)
+                return;
+            _p2pUpgradeInProgress = true;
+        }
 
         try
         {
@@ -1112,7 +1124,12 @@ public sealed class P2PEngine : IDisposable
             return;
         _lastDirectReportAt[peerId] = DateTime.UtcNow;
 
-        _p2pUpgradeInProgress = true;
+        lock (_upgradeStartLock)
+        {
+            if (_p2pUpgradeInProgress)
+                return;
+            _p2pUpgradeInProgress = true;
+        }
         _activeUpgradeTargetId = peerId;
         try
         {

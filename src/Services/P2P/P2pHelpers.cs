@@ -456,13 +456,17 @@ public static class StunClient
         await udp.SendAsync(req, ep);
 
         using var cts = new System.Threading.CancellationTokenSource(timeoutMs);
-        var result = await udp.ReceiveAsync(cts.Token);
+        // Only a binding success response carrying this request's transaction ID is taken. A peer's
+        // datagram or a late reply from an earlier server on the same socket is skipped, and the
+        // wait goes on until the timeout.
+        UdpReceiveResult result;
+        do result = await udp.ReceiveAsync(cts.Token);
+        while (result.Buffer.Length < 20 || result.Buffer[0] != 0x01 || result.Buffer[1] != 0x01 ||
+               !result.Buffer.AsSpan(8, 12).SequenceEqual(txId));
         var resp = result.Buffer;
 
         int offset = 20;
-        // Parsing starts right after the 20-byte header; the transaction ID and message type of
-        // the reply are never checked, so any datagram arriving on this socket within the timeout
-        // is parsed.
+        // Parsing starts right after the 20-byte header.
         while (offset + 4 <= resp.Length)
         {
             int attrType = (resp[offset] << 8) | resp[offset + 1];
