@@ -26,17 +26,21 @@ public static class AutoScroll
         if (d is not ScrollViewer sv || e.NewValue is not true) return;
 
         // Waits for Loaded because Content and ItemsSource are not yet set when the attached
-        // property is applied. The handler is added again each time Loaded fires.
+        // property is applied. The handler is added each time Loaded fires and taken off again on
+        // Unloaded, so it never stacks and an unloaded viewer is not kept alive by the collection.
+        System.Collections.Specialized.INotifyCollectionChanged? source = null;
+        System.Collections.Specialized.NotifyCollectionChangedEventHandler follow = (_, _) =>
+        {
+            // Only follow new lines while the reader is already near the bottom, so scrolling
+            // back through the log is not interrupted.
+            if (sv.VerticalOffset >= sv.ScrollableHeight - 24)
+                sv.Dispatcher.BeginInvoke(sv.ScrollToEnd);
+        };
+        sv.Unloaded += (_, _) => { if (source is not null) source.CollectionChanged -= follow; source = null; };
         sv.Loaded += (_, _) =>
         {
-            if (sv.Content is ItemsControl ic && ic.ItemsSource is System.Collections.Specialized.INotifyCollectionChanged incc)
-                incc.CollectionChanged += (_, _) =>
-                {
-                    // Only follow new lines while the reader is already near the bottom, so scrolling
-                    // back through the log is not interrupted.
-                    if (sv.VerticalOffset >= sv.ScrollableHeight - 24)
-                        sv.Dispatcher.BeginInvoke(sv.ScrollToEnd);
-                };
+            if (source is null && sv.Content is ItemsControl ic && ic.ItemsSource is System.Collections.Specialized.INotifyCollectionChanged incc)
+                (source = incc).CollectionChanged += follow;
             sv.ScrollToEnd();
         };
     }

@@ -96,8 +96,10 @@ public sealed class GuestGuard
     public async Task OnKickedAsync(DeviceViewModel device)
     {
         _leftAt.Remove(device.Uuid);
-        // The leave timer is cleared first so the same departure isn't also handled later as a
+        // The leave timer is cleared first, and the device counted as already gone, so the next
+        // refresh doesn't arm it again and the same departure isn't also handled later as a
         // permanent leave.
+        _wasConnected[device.Uuid] = false;
         if (IsOneTime(device.Uuid))
             await RunAsync([new GuardAction(device, true, Loc.T("Guard.Reason.Kicked"))]);
         else if (ShouldResetAfterLeaving(device, kicked: true))

@@ -189,7 +189,8 @@ public sealed class DevicesViewModel : PageViewModel
         }
         finally
         {
-            IsLoading = false;
+            // A silent run never set the flag, so it leaves a user-started refresh's spinner alone.
+            if (!silent) IsLoading = false;
         }
     }
 

@@ -22,8 +22,8 @@ public sealed class PairingViewModel : PageViewModel
         SelectPinModeCommand = new RelayCommand(() => IsPinMode = true);
         SelectOtpModeCommand = new RelayCommand(() => IsPinMode = false);
 
-        // The timer is created once and reused. Only GenerateOtpAsync starts it; expiry, failure
-        // and leaving the page stop it.
+        // The timer is created once and reused. GenerateOtpAsync starts it, and returning to the
+        // page resumes it while a code is shown; expiry, failure and leaving the page stop it.
         _otpTimer = new DispatcherTimer { Interval = System.TimeSpan.FromSeconds(1) };
         _otpTimer.Tick += (_, _) => UpdateCountdown();
     }
@@ -248,7 +248,7 @@ public sealed class PairingViewModel : PageViewModel
             // Each value is escaped with EscapeDataString, so '&', '=' or spaces in the passphrase
             // or host name cannot split the query.
             return $"art://{HostAddress}:{port}?pin={System.Uri.EscapeDataString(Otp)}" +
-                   $"&passphrase={System.Uri.EscapeDataString(Passphrase ?? "")}" +
+                   $"&passphrase={System.Uri.EscapeDataString(Passphrase?.Trim() ?? "")}" +
                    $"&name={System.Uri.EscapeDataString(HostName ?? "")}";
         }
     }
@@ -333,8 +333,17 @@ public sealed class PairingViewModel : PageViewModel
     /// </summary>
     public override void OnDeactivated()
     {
-        // The timer is only stopped here, never restarted on return, while _otpExpiresAt keeps its
-        // value.
+        // _otpExpiresAt keeps its value, so OnActivatedAsync can resume the countdown on return.
         _otpTimer.Stop();
+    }
+
+    /// <summary>
+    /// A code still shown on return gets its countdown back; one whose three minutes passed while
+    /// away is marked expired at once by UpdateCountdown, which also stops the timer again.
+    /// </summary>
+    public override System.Threading.Tasks.Task OnActivatedAsync()
+    {
+        if (HasOtp) { _otpTimer.Start(); UpdateCountdown(); }
+        return System.Threading.Tasks.Task.CompletedTask;
     }
 }

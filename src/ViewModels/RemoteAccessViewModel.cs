@@ -600,9 +600,12 @@ public sealed class RemoteAccessViewModel : PageViewModel
             config.Token = DataProtector.ProtectMachine(secret)
                            ?? throw new InvalidOperationException(Loc.T("Rem.Msg.NoEncrypt"));
 
-            // Remember returns false when the gateway cannot be identified. The earlier lock is
-            // then copied over so a save does not clear the home lock.
-            if (!await Task.Run(() => HomeNetwork.Remember(config)))
+            // Remember returns false when the gateway cannot be identified. Away from an existing
+            // home lock it is not asked at all, since moving the lock needs the confirmation of
+            // Lock here. Either way the earlier lock is copied over, so a save neither clears nor
+            // moves it.
+            await RefreshNetworkAsync();
+            if ((HasHomeLock && !IsOnHomeNetwork) || !await Task.Run(() => HomeNetwork.Remember(config)))
             {
                 config.HomeGatewayMac = _config?.HomeGatewayMac;
                 config.HomeGatewayIp = _config?.HomeGatewayIp;

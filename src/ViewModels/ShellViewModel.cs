@@ -125,6 +125,9 @@ public sealed class ShellViewModel : ObservableObject
         // fire.
         if (string.IsNullOrWhiteSpace(Connection.Username) || string.IsNullOrEmpty(Connection.Password)) return;
 
+        // Busy for its whole run, so a manual ConnectAsync waits for it instead of reconfiguring
+        // the client under it.
+        IsBusy = true;
         try
         {
             Api.Configure(Settings.Host, Settings.Port, Settings.IgnoreCertErrors);
@@ -140,6 +143,7 @@ public sealed class ShellViewModel : ObservableObject
             // Still offline; stay quiet and try again on the next tick.
             IsConnected = false;
         }
+        finally { IsBusy = false; }
     }
 
     public ApolloApi Api { get; }
@@ -324,8 +328,9 @@ public sealed class ShellViewModel : ObservableObject
         if (!Settings.ConfirmDestructive) return Task.FromResult(true);
 
         var request = new ConfirmRequest(title, message, confirmLabel ?? Loc.T("Common.Confirm"), danger);
-        // Clearing Confirm on close hides the dialog; a later request simply replaces the current
-        // one.
+        // Clearing Confirm on close hides the dialog. A later request cancels the current one
+        // first, so its caller gets false instead of waiting for ever.
+        Confirm?.Complete(false);
         request.Closed += _ => Confirm = null;
         Confirm = request;
         return request.Result;
@@ -333,6 +338,8 @@ public sealed class ShellViewModel : ObservableObject
 
     public async Task<bool> ConnectAsync(bool showSuccess)
     {
+        // A quiet reconnect still signing in is waited for, so its outcome can't land after this one's.
+        while (IsBusy) await Task.Delay(200);
         IsBusy = true;
         try
         {
