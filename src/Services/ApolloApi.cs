@@ -21,7 +21,8 @@ namespace DorraVan.Services
 
         public string Host { get; private set; } = "localhost";
         public int Port { get; private set; } = ApolloLocator.DefaultWebPort;
-        public string BaseUrl => $"https://{Host}:{Port}";
+        // An IPv6 host such as ::1 goes in brackets, or the port would read as part of it.
+        public string BaseUrl => $"https://{(Host.Contains(':') && !Host.StartsWith('[') ? $"[{Host}]" : Host)}:{Port}";
         public bool IsAuthenticated { get; private set; }
         public string? Platform { get; private set; }
         public int StreamPort => Port - 1;

@@ -61,10 +61,10 @@ namespace DorraVan.Services
         [JsonPropertyName("one_time_used")] public HashSet<string> OneTimeUsed { get; set; } = new();
 
         /// <summary>Per-device address overrides, keyed by device UUID (or name).</summary>
-        [JsonPropertyName("device_addresses")] public Dictionary<string, string> DeviceAddresses { get; set; } = new(StringComparer.OrdinalIgnoreCase);
+        [JsonPropertyName("device_addresses"), JsonObjectCreationHandling(JsonObjectCreationHandling.Populate)] public Dictionary<string, string> DeviceAddresses { get; set; } = new(StringComparer.OrdinalIgnoreCase);
 
         /// <summary>Addresses seen working for a device, keyed by device UUID.</summary>
-        [JsonPropertyName("detected_addresses")] public Dictionary<string, string> DetectedAddresses { get; set; } = new(StringComparer.OrdinalIgnoreCase);
+        [JsonPropertyName("detected_addresses"), JsonObjectCreationHandling(JsonObjectCreationHandling.Populate)] public Dictionary<string, string> DetectedAddresses { get; set; } = new(StringComparer.OrdinalIgnoreCase);
 
         [JsonPropertyName("guest_reset_on_leave")] public bool GuestResetOnLeave { get; set; }
         [JsonPropertyName("guest_reset_on_restart")] public bool GuestResetOnRestart { get; set; }

@@ -95,9 +95,10 @@ public sealed class StreamLatencyMonitor : IDisposable
         string? firstError = null;
         foreach (var address in addresses)
         {
+            Socket? socket = null;
             try
             {
-                var socket = new Socket(AddressFamily.InterNetwork, SocketType.Raw, ProtocolType.IP);
+                socket = new Socket(AddressFamily.InterNetwork, SocketType.Raw, ProtocolType.IP);
                 // Receive-all can only be switched on for a socket bound to a specific adapter
                 // address.
                 socket.Bind(new IPEndPoint(address, 0));
@@ -117,7 +118,9 @@ public sealed class StreamLatencyMonitor : IDisposable
             catch (Exception ex)
             {
                 // One adapter failing, for example without administrator rights, does not stop the
-                // others; only the first reason is kept.
+                // others; only the first reason is kept. The socket is closed here, as Stop closes
+                // only those in the list.
+                socket?.Close();
                 firstError ??= ex.Message;
             }
         }
@@ -163,6 +166,9 @@ public sealed class StreamLatencyMonitor : IDisposable
             catch (SocketException)
             {
                 if (!_running) break;
+                // A lasting error, such as the adapter going down, fails every call at once; the
+                // pause keeps the retries from spinning this thread at full speed.
+                Thread.Sleep(250);
                 continue;
             }
 

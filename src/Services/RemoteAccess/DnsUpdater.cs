@@ -30,7 +30,17 @@ public static class DnsUpdater
     /// not vanish.</summary>
     public static async Task<DnsRunResult> RunAsync(bool force, bool enforceHome = false)
     {
-        var config = DnsConfig.Load();
+        DnsConfig? config;
+        try { config = DnsConfig.Load(); }
+        catch (Exception ex)
+        {
+            // A hand-edited config that no longer parses is a failed run, recorded like any other.
+            var broken = DnsState.Load();
+            broken.LastError = "the config file can't be read: " + ex.Message;
+            broken.Save();
+            ColdLinkStore.Log("Update failed: " + broken.LastError, "ERROR");
+            return new DnsRunResult(false, "Update failed: " + broken.LastError, false);
+        }
         // Nothing is pushed and the state file is left untouched.
         if (config?.Hostname is null || config.Token is null) { ColdLinkStore.Log("Not set up yet.", "WARN"); return new DnsRunResult(false, "Not set up yet — save your name first.", false); }
         var state = DnsState.Load();
