@@ -31,11 +31,11 @@ namespace DorraVan
             // cpanel.exe --dns-run → one ColdLink DNS pass, then exit. Checked first, before the
             // single-instance check or any of the panel's own services: it is a background worker,
             // and it must not wait on (or be refused by) the running dashboard.
-            if (e.Args.Contains("--dns-run"))
+            if (e.Args.Contains(ColdLink.RunArgument))
             {
                 try
                 {
-                    bool force = e.Args.Contains("--force");
+                    bool force = e.Args.Contains(ColdLink.ForceArgument);
                     // Run on the thread pool so the async DNS pass does not resume on the UI
                     // dispatcher, which has no window to keep it alive.
                     var result = await Task.Run(() => DnsUpdater.RunAsync(force, enforceHome: true));
@@ -144,7 +144,7 @@ namespace DorraVan
             bool startInTray = StartupManager.WasLaunchedByWindows(e.Args);
             // When started by the admin task, the tray choice comes from the state stored by the
             // launcher that handed off, not from this process's arguments.
-            if (e.Args.Contains("--via-task"))
+            if (e.Args.Contains(ElevationManager.ViaTaskArgument))
                 startInTray = ElevationManager.ConsumePendingStartToTray();
 
             // Not elevated, but the stream-ping monitor is on and the admin task is registered:

@@ -171,7 +171,7 @@ namespace DorraVan.ViewModels
             {
                 if (string.IsNullOrEmpty(TunnelIp)) return "";
                 var port = ApolloLocator.BasePort();
-                return port == 47989 ? TunnelIp : $"{TunnelIp}:{port}";
+                return port == ApolloLocator.DefaultBasePort ? TunnelIp : $"{TunnelIp}:{port}";
             }
         }
 

@@ -20,7 +20,7 @@ namespace DorraVan.ViewModels;
 public sealed class RemoteAccessViewModel : PageViewModel
 {
     private bool _apolloFound;
-    private int _basePort = 47989;
+    private int _basePort = ApolloLocator.DefaultBasePort;
     private DnsConfig? _config;
     private bool _editing;
     private bool _loaded;
@@ -152,7 +152,7 @@ public sealed class RemoteAccessViewModel : PageViewModel
 
             // Only a non-default port has to be typed. With base 48000 the address is
             // "host:48000".
-            return _basePort == 47989 ? host : $"{host}:{_basePort}";
+            return _basePort == ApolloLocator.DefaultBasePort ? host : $"{host}:{_basePort}";
         }
     }
 
@@ -169,7 +169,7 @@ public sealed class RemoteAccessViewModel : PageViewModel
     public string PortsNote =>
         !_apolloFound
             ? Loc.T("Rem.Ports.NoApollo")
-            : _basePort == 47989
+            : _basePort == ApolloLocator.DefaultBasePort
                 ? Loc.T("Rem.Ports.Default")
                 : Loc.F("Rem.Ports.Custom", _basePort);
 
@@ -487,7 +487,7 @@ public sealed class RemoteAccessViewModel : PageViewModel
             // The stale text changes depending on whether a background task exists that will fix
             // it on its own.
             status = (LinkState.Poor, taskExists
-                ? Loc.F("Rem.State.Stale", dnsIp, publicIp, 5)
+                ? Loc.F("Rem.State.Stale", dnsIp, publicIp, ColdLink.IntervalMinutes)
                 : Loc.F("Rem.State.StaleManual", dnsIp, publicIp));
         }
 

@@ -70,7 +70,7 @@ public partial class WelcomeWindow : Window
     {
         // Failures to open the browser are ignored; the welcome screen has no place to report
         // them.
-        try { Process.Start(new ProcessStartInfo("https://github.com/ClassicOldSong/Apollo/releases") { UseShellExecute = true }); }
+        try { Process.Start(new ProcessStartInfo(AboutViewModel.ApolloUrl) { UseShellExecute = true }); }
         catch { }
     }
 

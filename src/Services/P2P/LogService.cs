@@ -50,7 +50,7 @@ public class LogService : IDisposable
         // Headers are cleared first, so calling Configure again does not add a second token or
         // user-agent.
         _http.DefaultRequestHeaders.Clear();
-        _http.DefaultRequestHeaders.Add("X-API-Token", _apiToken);
+        _http.DefaultRequestHeaders.Add(ApiClient.TokenHeader, _apiToken);
         _http.DefaultRequestHeaders.UserAgent.ParseAdd("MoonlightP2P/3.1");
 
         // Any earlier timer is disposed, so reconfiguring never leaves two upload loops running.
