@@ -35,11 +35,7 @@ public static class DnsUpdater
         catch (Exception ex)
         {
             // A hand-edited config that no longer parses is a failed run, recorded like any other.
-            var broken = DnsState.Load();
-            broken.LastError = "the config file can't be read: " + ex.Message;
-            broken.Save();
-            ColdLinkStore.Log("Update failed: " + broken.LastError, "ERROR");
-            return new DnsRunResult(false, "Update failed: " + broken.LastError, false);
+            return Failed(DnsState.Load(), "the config file can't be read: " + ex.Message);
         }
         // Nothing is pushed and the state file is left untouched.
         if (config?.Hostname is null || config.Token is null) { ColdLinkStore.Log("Not set up yet.", "WARN"); return new DnsRunResult(false, "Not set up yet — save your name first.", false); }
@@ -84,14 +80,19 @@ public static class DnsUpdater
         }
         catch (Exception ex)
         {
-            var reason = DnsNet.Describe(ex);
             // The old addresses and LastSuccess stay, so LastError alone makes the next run push
             // again.
-            state.LastError = reason;
-            state.Save();
-            ColdLinkStore.Log("Update failed: " + reason, "ERROR");
-            return new DnsRunResult(false, "Update failed: " + reason, false);
+            return Failed(state, DnsNet.Describe(ex));
         }
+    }
+
+    /// <summary>Records a failed run: the reason goes into the state file and the log.</summary>
+    static DnsRunResult Failed(DnsState state, string reason)
+    {
+        state.LastError = reason;
+        state.Save();
+        ColdLinkStore.Log("Update failed: " + reason, "ERROR");
+        return new DnsRunResult(false, "Update failed: " + reason, false);
     }
 
     /// <summary>"Sitting out" logged once and then again only after the same gateway has lasted this long — enough to catch a home that changed routers, without
